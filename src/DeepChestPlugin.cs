@@ -192,7 +192,7 @@ internal static class ChestTransfer
             // A free slot is used up even when the move into it fails, so the same cell is never
             // tried twice. Each slot gets at most one full stack, so a 120-unit stack with a max
             // of 50 takes three slots (50, 50, 20).
-            while (item.m_stack > 0 && free.Count > 0)
+            while (item.m_stack > 0 && free.Count > 0 && source.ContainsItem(item))
             {
                 var point = free.Dequeue();
                 int stack = Math.Min(item.m_stack, item.m_shared.m_maxStackSize);

@@ -167,7 +167,7 @@ internal static class DeepChestSearch
         return input;
     }
 
-    private static TextMeshProUGUI MakeText(string name, RectTransform parent, TMP_FontAsset font)
+    internal static TextMeshProUGUI MakeText(string name, RectTransform parent, TMP_FontAsset font)
     {
         var go = new GameObject(name, typeof(RectTransform));
         go.SetActive(false);
