@@ -29,7 +29,7 @@ internal static class StorageMasterChestFilter
     /// <summary>
     /// Storage Master neither shows nor requests a chest that is not in the list.
     /// </summary>
-    private static void RemoveHidden(List<Container> __result) => __result?.RemoveAll(chest => hidden(chest));
+    private static void RemoveHidden(List<Container> __result) => __result.RemoveAll(chest => hidden(chest));
 
     /// <summary>
     /// A live chest that is not a Deep Chest, which only the storage guard protects.

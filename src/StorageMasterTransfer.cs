@@ -116,7 +116,6 @@ internal sealed class StorageMasterTransfer
     internal void Dispose()
     {
         if (panel) UnityEngine.Object.Destroy(panel);
-        panel = null;
         instance = null;
     }
 }

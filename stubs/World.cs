@@ -79,7 +79,7 @@ public static class World
     /// <summary>
     /// Prefabs are kept inactive, so they are never found as placed objects.
     /// </summary>
-    public static GameObject Prefab(string name, params Type[] components)
+    private static GameObject Prefab(string name, params Type[] components)
     {
         var prefab = new GameObject(name, components);
         prefab.SetActive(false);
