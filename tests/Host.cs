@@ -40,7 +40,7 @@ namespace DeepChest.Tests
         internal static ZNetView View(Container chest) => chest.GetComponent<ZNetView>();
 
         internal static int Count(Inventory inventory, string item) =>
-            inventory.GetAllItems().Where(i => i.m_shared.m_name == "$item_" + item.ToLowerInvariant()).Sum(i => i.m_stack);
+            inventory.GetAllItems().Where(i => i.m_dropPrefab!.name == item).Sum(i => i.m_stack);
     }
 
     [BepInPlugin("local.valheim.storageguard", "Storage Guard", "1.0.0")]
