@@ -246,7 +246,7 @@ internal static class ChestTransfer
     "local.valheim.storageguard",
     BepInDependency.DependencyFlags.SoftDependency)]
 [BepInDependency(
-    "com.maxsch.valheim.MultiUserChest",
+    MultiUserId,
     BepInDependency.DependencyFlags.SoftDependency)]
 [NetworkCompatibility(CompatibilityLevel.EveryoneMustHaveMod, VersionStrictness.Minor)]
 public sealed class DeepChestPlugin : BaseUnityPlugin
@@ -283,7 +283,7 @@ public sealed class DeepChestPlugin : BaseUnityPlugin
     private void Awake()
     {
         harmony = new Harmony(Id);
-        harmony.PatchAll(typeof(DeepChestPlugin.ChestPatches));
+        harmony.PatchAll(typeof(ChestPatches));
         var localization = LocalizationManager.Instance.GetLocalization();
         localization.AddTranslation("English", "piece_localmods_deepchest", "Deep Chest");
         localization.AddTranslation(
@@ -467,7 +467,7 @@ public sealed class DeepChestPlugin : BaseUnityPlugin
             return;
         }
         var assembly = storage.Instance!.GetType().Assembly;
-        storagePatches = new Harmony("local.valheim.deepchest.storagemaster");
+        storagePatches = new Harmony(Id + ".storagemaster");
         try
         {
             storageMaster = new StorageMasterBridge(assembly, storagePatches, Logger);
@@ -503,7 +503,7 @@ public sealed class DeepChestPlugin : BaseUnityPlugin
         // hidden only when the storage guard is missing. In the lambda below, && binds tighter
         // than ||.
         bool directAccessOnly = storageMaster == null;
-        storageFilter = new Harmony("local.valheim.deepchest.storagefilter");
+        storageFilter = new Harmony(Id + ".storagefilter");
         try
         {
             StorageMasterChestFilter.Install(
