@@ -89,8 +89,8 @@ internal sealed class TransferCategories
     internal TransferGroup GroupOf(ItemDrop.ItemData item)
     {
         var shared = item.m_shared;
-        bool food = IsFood(item) || shared.m_itemType == ItemDrop.ItemData.ItemType.Fish;
-        if (food) return TransferGroup.Food;
+        if (IsFood(item) || shared.m_itemType == ItemDrop.ItemData.ItemType.Fish)
+            return TransferGroup.Food;
         if (metals.Contains(shared.m_name)) return TransferGroup.Metals;
 
         switch (shared.m_itemType)
@@ -461,7 +461,7 @@ public sealed class DeepChestPlugin : BaseUnityPlugin
 
     private void ConfigureStorageMaster(PluginInfo storage)
     {
-        if (!storage!.Instance)
+        if (!storage.Instance)
         {
             Logger.LogWarning("Storage Master did not load. Deep Chest is available for direct access.");
             return;

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using UnityEngine;
-using Debug = UnityEngine.Debug;
 
 namespace ValheimLocalMods;
 
@@ -77,13 +76,12 @@ internal sealed class StorageMasterBridge
         // Unscaled time, so pausing or time scale does not stretch the 3-second limit.
         var claim = new Claim { Callback = __1, Expires = Time.unscaledTime + 3f };
         instance.claims.Add(__0, claim);
-        Container watched = __0;
         // A grant is held until Update confirms ownership. A denial is reported only while the
         // claim is still pending, so the callback fires once.
         __1 = granted =>
         {
             if (granted) claim.Granted = true;
-            else if (instance.claims.Remove(watched)) claim.Callback(false);
+            else if (instance.claims.Remove(__0)) claim.Callback(false);
         };
         return true;
     }
@@ -121,7 +119,7 @@ internal sealed class StorageMasterBridge
         result.Clear();
         if (cards.GetValue(null) is not System.Collections.IList values) return;
         foreach (object value in values)
-            if ((bool)cardClaimed.GetValue(value) is true &&
+            if (cardClaimed.GetValue(value) is true &&
                 cardChest.GetValue(value) is Container chest && chest) result.Add(chest);
     }
 
@@ -151,7 +149,7 @@ internal sealed class StorageMasterBridge
     {
         if (instance.cards.GetValue(null) is not System.Collections.IList cards) return true;
         foreach (object value in cards)
-            if ((bool)instance.cardClaimed.GetValue(value) is true)
+            if (instance.cardClaimed.GetValue(value) is true)
             {
                 // If any claimed chest is no longer owned, the whole window closes, not just that
                 // card.
