@@ -228,11 +228,6 @@ namespace UnityEngine
         /// </summary>
         public static float unscaledTime { get; set; }
     }
-
-    /// <summary>
-    /// Named by StorageMasterBridge's using alias; nothing calls it.
-    /// </summary>
-    public static class Debug { }
 }
 
 namespace UnityEngine.Events
